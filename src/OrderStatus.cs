@@ -183,7 +183,7 @@ namespace OrderStatusLib
                 Helper.WriteLog("After Middleware called NSESIPINSTDueReport API END");
                 NSEReturnMessages = response.Return_Messages;
                 
-                if (response.response_status != "S" || response.return_code != "0")
+                if (response.response_status == "S" && response.return_code == "0")
                 {
                     foreach (NSEReturn_message parameter in NSEReturnMessages)
                     {

@@ -1,5 +1,6 @@
 /*
- * Starts one stand-in on 127.0.0.1: "sql PORT DATAFILE" for SQL Server.
+ * Starts one stand-in on 127.0.0.1: "sql PORT DATAFILE" for SQL Server or "middleware PORT
+ * DATAFILE" for the middleware web API.
  */
 using System;
 
@@ -11,7 +12,10 @@ namespace Stubs
         {
             int port = int.Parse(args[1]);
             Console.WriteLine("Serving " + args[0] + " on 127.0.0.1:" + port + " from " + args[2]);
-            new SqlServer(port, args[2]).Run();
+            if (args[0] == "sql")
+                new SqlServer(port, args[2]).Run();
+            else
+                new MiddlewareServer(port, args[2]).Run();
         }
     }
 }
