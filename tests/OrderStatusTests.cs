@@ -1,6 +1,6 @@
 /*
- * Tests of the two jobs and the helpers they rest on. The SQL Server stand-in runs in this process on a free
- * loopback port; each job runs in its own AppDomain, whose configuration file holds the app
+ * Tests of the two jobs and the helpers they rest on. Both stand-ins run in this process on free
+ * loopback ports; each job runs in its own AppDomain, whose configuration file holds the app
  * settings, since they can't be changed once read.
  */
 using System;
@@ -19,6 +19,7 @@ public class OrderStatusTests
 {
     private static readonly string folder = Path.Combine(Path.GetTempPath(), "OrderStatusTests-" + Guid.NewGuid().ToString("N"));
     private static readonly string sqlData = Path.Combine(folder, "sql.json");
+    private static readonly string middlewareData = Path.Combine(folder, "middleware.json");
     private static readonly string logFolder = Path.Combine(folder, "NSEOrderStatus.Log");
     private static readonly int sqlPort = FreePort();
     private static readonly int middlewarePort = FreePort();
@@ -27,6 +28,7 @@ public class OrderStatusTests
     {
         Directory.CreateDirectory(folder);
         new Thread(new SqlServer(sqlPort, sqlData).Run) { IsBackground = true }.Start();
+        new Thread(new MiddlewareServer(middlewarePort, middlewareData).Run) { IsBackground = true }.Start();
     }
 
     public OrderStatusTests()
@@ -34,8 +36,35 @@ public class OrderStatusTests
         if (Directory.Exists(logFolder)) Directory.Delete(logFolder, true);
         File.WriteAllText(sqlData, JsonConvert.SerializeObject(new
         {
-            mstparameters = new[] { new { paracode = "MWI_MiddleWareAPI_BaseURL_0002", ParaValue = BaseURL() } }
+            mstparameters = new[] { new { paracode = "MWI_MiddleWareAPI_BaseURL_0002", ParaValue = BaseURL() } },
+            NSERequestDetails = new[] { new { platformid = 6, registered_userid = "U1", registered_password = "Secret#1", registered_code = "B1" } },
+            MFOrder = new[] { new { ref_no = "1", trxn_status = "PENDING" }, new { ref_no = "2", trxn_status = "PENDING" } },
+            SIPInstallmentDue_NSE = new object[0]
         }));
+        File.WriteAllText(middlewareData, JsonConvert.SerializeObject(new
+        {
+            broker = new { appln_id = "U1", password = "Secret#1", broker_code = "B1" },
+            orders = new[] { Order("1", -2), Order("2", -20) },
+            installments = new[] { Installment("C1", 3), Installment("C2", 30) }
+        }));
+    }
+
+    [Fact]
+    public void NSEOrderSatusStoresStatusesInTheWindowAndThrowsWhenRefused()
+    {
+        RunJob("1", () => new OrderStatus().NSEOrderSatus());
+        Assert.Equal(new[] { "1 AUTHORIZED remark 1 time 1", "2 PENDING  " }, Table("MFOrder").Select(row => string.Join(" ", row["ref_no"], row["trxn_status"], row["order_remark"], row["AUTHORIZED_DATE_TIME"])));
+
+        File.WriteAllText(sqlData, File.ReadAllText(sqlData).Replace("Secret#1", "wrong"));
+        Assert.Throws<Exception>(() => RunJob("1", () => new OrderStatus().NSEOrderSatus()));
+        Assert.Contains("Error: Execution failed NSEOrderStatusAPI.", ReadLog());
+    }
+
+    [Fact]
+    public void NSESIPINSTDueReportStoresOnlyInstallmentsDueInTheWindow()
+    {
+        RunJob("1", () => new OrderStatus().NSESIPINSTDueReport());
+        Assert.Equal(new[] { "C1 client C1 SIP-C1 500 " + Day(3) }, Table("SIPInstallmentDue_NSE").Select(row => string.Join(" ", row.Values())));
     }
 
     [Fact]
@@ -79,6 +108,16 @@ public class OrderStatusTests
         Assert.Equal("", Helper.ConvToString(DBNull.Value));
     }
 
+    [Fact]
+    public void PostJsonRequestMasksThePasswordAndRethrowsHttpErrors()
+    {
+        Exception error = Assert.Throws<Exception>(() => RunJob("1", () => new RestHelper().PostJsonRequestUsingSystemNet<object>((string)AppDomain.CurrentDomain.GetData("baseURL"), "api/Order/NSEOrderStatus", new { appln_id = "U1", password = "Secret#2" })));
+        Assert.Equal("The remote server returned an error: (401) Unauthorized.", error.Message);
+        string log = ReadLog();
+        Assert.Contains("{\"appln_id\":\"U1\",\"password\":\"****\"}", log);
+        Assert.DoesNotContain("Secret#2", log);
+    }
+
     private static object RunJob(string debugLog, CrossAppDomainDelegate job)
     {
         string config = Path.Combine(folder, "job.config");
@@ -114,6 +153,26 @@ public class OrderStatusTests
     private static string BaseURL()
     {
         return "http://127.0.0.1:" + middlewarePort + "/";
+    }
+
+    private static string Day(int offset)
+    {
+        return DateTime.Now.AddDays(offset).ToString("dd-MM-yyyy");
+    }
+
+    private static object Order(string refNo, int day)
+    {
+        return new { ref_no = refNo, order_date = Day(day), trxn_status = "AUTHORIZED", order_remark = "remark " + refNo, AUTHORIZED_DATE_TIME = "time " + refNo };
+    }
+
+    private static object Installment(string ucc, int day)
+    {
+        return new { UCC = ucc, client_name = "client " + ucc, sip_reg_number = "SIP-" + ucc, installment_amt = "500", due_date = Day(day) };
+    }
+
+    private static JToken[] Table(string name)
+    {
+        return JObject.Parse(File.ReadAllText(sqlData))[name].ToArray();
     }
 
     private static string ReadLog()
