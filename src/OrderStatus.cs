@@ -181,9 +181,9 @@ namespace OrderStatusLib
                 // the channel set above.
                 NSESIPINSTDUEREPORTResponse response = lendingActions.PostJsonRequestUsingSystemNet<NSESIPINSTDUEREPORTResponse>(obj.GetValueFromMstParameters("MWI_MiddleWareAPI_BaseURL_0002"), "api/NSEMutualFundOrder/NSESIPINSTDUEREPORT", objSIPINSTDueReportRequest);
                 Helper.WriteLog("After Middleware called NSESIPINSTDueReport API END");
-                NSEReturnMessages = response.Return_Messages;
+                NSEReturnMessages = response?.Return_Messages;
                 
-                if (response.response_status == "S" && response.return_code == "0")
+                if (response != null && response.response_status == "S" && response.return_code == "0" && NSEReturnMessages != null)
                 {
                     foreach (NSEReturn_message parameter in NSEReturnMessages)
                     {

@@ -63,7 +63,9 @@ namespace OrderStatusLib
                 Helper.WriteLog(wt.Message);
                 // Once the error body is read, the inner catch also traps the exception thrown in
                 // its own try, so the caller gets a new Exception with only wt.Message; the body
-                // survives only in the log.
+                // survives only in the log. With no response, as on a timeout, the original is
+                // rethrown.
+                if (wt.Response == null) throw;
                 using (StreamReader errorReader = new StreamReader(wt.Response.GetResponseStream()))
                 {
                     try
