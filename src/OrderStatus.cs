@@ -43,8 +43,8 @@ namespace OrderStatusLib
 
             // An instance is needed because GetConnectionString and GetValueFromMstParameters are
             // instance methods.
-            Helper obj = new Helper();
-            string connString = obj.GetConnectionString();
+            Helper helper = new Helper();
+            string connString = helper.GetConnectionString();
 
             // A missing NoOfdays setting converts to 0; a non-numeric one throws here, outside the
             // try, so the error handler below does not log it.
@@ -85,10 +85,10 @@ namespace OrderStatusLib
                 }
                 #endregion
                 objOrderStatusRequest.Channel = ChannelType.WEB;
-                RestHelper lendingActions = new RestHelper();
+                RestHelper restHelper = new RestHelper();
                 // The action path is appended straight onto the base URL read from mstparameters,
                 // so that stored value needs a trailing slash.
-                NSEOrderStatusResponseDetails response = lendingActions.PostJsonRequestUsingSystemNet<NSEOrderStatusResponseDetails>(obj.GetValueFromMstParameters("MWI_MiddleWareAPI_BaseURL_0002"), "api/Order/NSEOrderStatus", objOrderStatusRequest);
+                NSEOrderStatusResponseDetails response = restHelper.PostJsonRequestUsingSystemNet<NSEOrderStatusResponseDetails>(helper.GetValueFromMstParameters("MWI_MiddleWareAPI_BaseURL_0002"), "api/Order/NSEOrderStatus", objOrderStatusRequest);
                 Helper.WriteLog("After Middleware called NSE API END");
                 // A null result, as from an empty reply body, or a missing message list skips the
                 // database update; only the log lines above are written.
@@ -164,8 +164,8 @@ namespace OrderStatusLib
             NSESIPINSTDUEREPORTRequest objSIPINSTDueReportRequest = new NSESIPINSTDUEREPORTRequest();
             IList<NSEReturn_message> _SIPINSTDueReportreq = new List<NSEReturn_message>();
 
-            Helper obj = new Helper();
-            string connString = obj.GetConnectionString();
+            Helper helper = new Helper();
+            string connString = helper.GetConnectionString();
 
             // Sets the window length: with 30, from_date is today and to_date is 30 days later,
             // both as dd-MM-yyyy; a missing setting makes both dates today.
@@ -176,10 +176,10 @@ namespace OrderStatusLib
                 objSIPINSTDueReportRequest.from_date = DateTime.Now.ToString("dd-MM-yyyy"); //Convert today date in required format
                 objSIPINSTDueReportRequest.to_date = DateTime.Now.AddDays(days).ToString("dd-MM-yyyy");
                 objSIPINSTDueReportRequest.Channel = ChannelType.WEB; //This is constant
-                RestHelper lendingActions = new RestHelper();
+                RestHelper restHelper = new RestHelper();
                 // No credentials are loaded for this call; the request carries only the dates and
                 // the channel set above.
-                NSESIPINSTDUEREPORTResponse response = lendingActions.PostJsonRequestUsingSystemNet<NSESIPINSTDUEREPORTResponse>(obj.GetValueFromMstParameters("MWI_MiddleWareAPI_BaseURL_0002"), "api/NSEMutualFundOrder/NSESIPINSTDUEREPORT", objSIPINSTDueReportRequest);
+                NSESIPINSTDUEREPORTResponse response = restHelper.PostJsonRequestUsingSystemNet<NSESIPINSTDUEREPORTResponse>(helper.GetValueFromMstParameters("MWI_MiddleWareAPI_BaseURL_0002"), "api/NSEMutualFundOrder/NSESIPINSTDUEREPORT", objSIPINSTDueReportRequest);
                 Helper.WriteLog("After Middleware called NSESIPINSTDueReport API END");
                 NSEReturnMessages = response?.Return_Messages;
                 
