@@ -40,8 +40,7 @@ namespace OrderStatusLib
         /// </summary>
         public string GetConnectionString()
         {
-            string ConnectionStr = ConfigurationManager.AppSettings["DbConnectionStringMain"];
-            return ConnectionStr;
+            return ConfigurationManager.AppSettings["DbConnectionStringMain"];
         }
         public static void WriteLog(String logMessage)
         {

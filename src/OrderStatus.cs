@@ -16,7 +16,6 @@ using System.Xml.Schema;
 using System.Xml.XPath;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using System.Web.Script.Serialization;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.Text;
@@ -33,11 +32,7 @@ namespace OrderStatusLib
         public void NSEOrderSatus()
         {
             IList<NSEReturn_msg> NSEReturnMessages = null;
-            string JsonRes = String.Empty;
             string XmlReq = string.Empty;
-            //------Deserializee request-----
-            JavaScriptSerializer objJavaScriptSerializer = new JavaScriptSerializer();
-            //------------------------------------------------
             NSEOrderStatusRequestDetails objOrderStatusRequest = new NSEOrderStatusRequestDetails();
             IList<NSEActualRequest> _orderStatusreq = new List<NSEActualRequest>();
 
@@ -120,7 +115,6 @@ namespace OrderStatusLib
                     using (SqlConnection connect = new SqlConnection(connString))
                     {
                         SqlCommand cmds = new SqlCommand();
-                        DataSet ds = new DataSet();
                         cmds.CommandType = CommandType.StoredProcedure;
                         cmds.CommandText = @"[dbo].[usp_UpdateMFOrderStatus]";
                         //Pass xml
@@ -156,11 +150,7 @@ namespace OrderStatusLib
         public void NSESIPINSTDueReport()
         {
             IList<NSEReturn_message> NSEReturnMessages = null;
-            string JsonRes = String.Empty;
             string XmlReq = string.Empty;
-            //------Deserializee request-----
-            JavaScriptSerializer objJavaScriptSerializer = new JavaScriptSerializer();
-            //------------------------------------------------
             NSESIPINSTDUEREPORTRequest objSIPINSTDueReportRequest = new NSESIPINSTDUEREPORTRequest();
             IList<NSEReturn_message> _SIPINSTDueReportreq = new List<NSEReturn_message>();
 
@@ -209,7 +199,6 @@ namespace OrderStatusLib
                     using (SqlConnection connect = new SqlConnection(connString))
                     {
                         SqlCommand cmds = new SqlCommand();
-                        DataSet ds = new DataSet();
                         cmds.CommandType = CommandType.StoredProcedure;
                         cmds.CommandText = @"[dbo].[usp_SIPInstallmentDue_NSE]";
                         //Pass xml

@@ -36,8 +36,7 @@ namespace OrderStatusLib
 
             string requestParameters = JsonConvert.SerializeObject(requestData);
             Helper.WriteLog(MaskPassword(requestParameters));
-            T datamodel;
-            datamodel = default(T);
+            T datamodel = default(T);
 
             // The body is sent outside the try, so a failure to connect here reaches the caller as
             // the raw WebException.
@@ -72,7 +71,7 @@ namespace OrderStatusLib
                     {
                         strResponse = errorReader.ReadToEnd();
                         Helper.WriteLog(strResponse);
-                        object responseData = JsonConvert.DeserializeObject<object>(strResponse);
+                        JsonConvert.DeserializeObject<object>(strResponse);
                         throw new Exception(wt.Message);
                     }
                     catch
